@@ -110,6 +110,7 @@ namespace NBTLib
         public void init(byte[] aBytes)
         {
             _aBytes = aBytes;
+            _iByteIndex = 0;
             _Tags = _readTag(NBTTag.TagType.TAG_Compound, true, false);
         }
 

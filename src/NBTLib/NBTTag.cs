@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace NBTLib
@@ -29,8 +30,6 @@ namespace NBTLib
 		public NBTTag(TagType iTagType)
 		{
 			_sName = "";
-			// Default is a boxed int, so getValue on a fresh non-int tag fails until setValue
-			// stores the matching type.
 			_oValue = 0;
 			_iTagType = TagType.Empty;
 			_aChildTags = new List<NBTTag>();
@@ -52,20 +51,17 @@ namespace NBTLib
 		{
 			switch(_iTagType){
 				case TagType.TAG_Byte:
-					// Unboxing needs the exact stored type: a tag whose value was set as an int
-					// (including the constructor's default 0) throws InvalidCastException here for
-					// byte, short, long, float or double tags.
-					return (byte)_oValue;
+					return Convert.ToByte(_oValue);
 				case TagType.TAG_Double:
-					return (double)_oValue;
+					return Convert.ToDouble(_oValue);
 				case TagType.TAG_Float:
-					return (float)_oValue;
+					return Convert.ToSingle(_oValue);
 				case TagType.TAG_Int:
-					return (int)_oValue;
+					return Convert.ToInt32(_oValue);
 				case TagType.TAG_Long:
-					return (long)_oValue;
+					return Convert.ToInt64(_oValue);
 				case TagType.TAG_Short:
-					return (short)_oValue;
+					return Convert.ToInt16(_oValue);
 				case TagType.TAG_String:
 					return (string)_oValue;
 				default:
