@@ -96,7 +96,8 @@ namespace NBTLib.Tests
             Assert.Equal("SpawnX", oFile.readTag("Data/SpawnX").getName());
             Assert.Equal(12, oFile.read("Data/SpawnX/"));
             Assert.Equal("World", oFile.read("Data/LevelName"));
-            Assert.Equal("Data", oFile.readTag("Data/Missing").getName());
+            Assert.Null(oFile.readTag("Data/Missing"));
+            Assert.Null(oFile.read("Data/Missing"));
         }
 
         [Theory]

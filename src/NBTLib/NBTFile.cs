@@ -384,7 +384,7 @@ namespace NBTLib
             return _Tags;
         }
 
-        //Pass in a string to retrieve tag (ex. Data/SPGoldPos/)
+        //Pass in a string to retrieve tag (ex. Data/SPGoldPos/), null if a segment is missing
         public NBTTag readTag(string sReadString)
         {
             string[] aPath = { "" };
@@ -416,7 +416,7 @@ namespace NBTLib
                             oReturn = m;
                         }
                     }
-                    if (!blMatched) return oReturn;
+                    if (!blMatched) return null;
                 }
             }
             return oReturn;
@@ -424,7 +424,7 @@ namespace NBTLib
 
         public object read(string sPath)
         {
-            return readTag(sPath).getValue();
+            return readTag(sPath)?.getValue();
         }
     }
 }
