@@ -42,7 +42,6 @@ namespace NBTLib
         public NBTFile(string sFileName)
         {
             _iByteIndex = 0;
-            _sFileName = "";
             _sFileName = sFileName;
             byte[] aBytes = _readFile();      //Read bytes from file
             init(aBytes);
@@ -402,7 +401,6 @@ namespace NBTLib
                 aPath[0] = sReadString;
             }
             oReturn = getData();
-            blMatched = false;
             foreach (string s in aPath)
             {
                 blMatched = false;

@@ -31,9 +31,7 @@ namespace NBTLib
 		{
 			_sName = "";
 			_oValue = 0;
-			_iTagType = TagType.Empty;
 			_aChildTags = new List<NBTTag>();
-
 			_iTagType = iTagType;
 		}
 
