@@ -43,8 +43,7 @@ namespace NBTLib
         {
             _iByteIndex = 0;
             _sFileName = sFileName;
-            byte[] aBytes = _readFile();      //Read bytes from file
-            init(aBytes);
+            init(_readFile());      //Read bytes from file
         }
 
         //Read bytes from file, decompress if necessary
@@ -158,8 +157,7 @@ namespace NBTLib
                                 aBytes = (byte[])_getBytes(s);
                             }
 
-                            string sReturn = System.Text.Encoding.UTF8.GetString(aBytes);
-                            oTagReturn.setValue(sReturn);
+                            oTagReturn.setValue(System.Text.Encoding.UTF8.GetString(aBytes));
                         }
                         else
                         {
@@ -170,8 +168,7 @@ namespace NBTLib
 
                 case NBTTag.TagType.TAG_Byte:
                     {
-                        object obytes = _getBytes((int)ByteCount.Count_Byte);
-                        oTagReturn.setValue(obytes);
+                        oTagReturn.setValue(_getBytes((int)ByteCount.Count_Byte));
                         break;
                     }
 
@@ -248,9 +245,7 @@ namespace NBTLib
             _checkCount(iCount, (int)ByteCount.Count_Byte);
             for (int i = 0; i <= iCount - 1; i++)
             {
-                NBTTag oNewTag = _readTag(iContentType, false, false);
-
-                oTagReturn.addChild(oNewTag);
+                oTagReturn.addChild(_readTag(iContentType, false, false));
             }
 
             return oTagReturn;
@@ -268,9 +263,7 @@ namespace NBTLib
             _checkCount(iCount, (int)ByteCount.Count_Byte);
             for (int i = 0; i <= iCount - 1; i++)
             {
-                NBTTag oNewTag = _readTag(NBTTag.TagType.TAG_Byte, false, false);
-
-                oTagReturn.addChild(oNewTag);
+                oTagReturn.addChild(_readTag(NBTTag.TagType.TAG_Byte, false, false));
             }
 
             return oTagReturn;
@@ -286,9 +279,7 @@ namespace NBTLib
             _checkCount(iCount, (int)ByteCount.Count_Int);
             for (int i = 0; i <= iCount - 1; i++)
             {
-                NBTTag oNewTag = _readTag(NBTTag.TagType.TAG_Int, false, false);
-
-                oTagReturn.addChild(oNewTag);
+                oTagReturn.addChild(_readTag(NBTTag.TagType.TAG_Int, false, false));
             }
 
             return oTagReturn;
@@ -321,7 +312,7 @@ namespace NBTLib
         //Ensure the element count fits in the bytes that remain
         private void _checkCount(int iCount, int iElementSize)
         {
-            long lRemaining = (long)_aBytes.Length - 1 - _iByteIndex;
+            long lRemaining = _aBytes.Length - 1 - _iByteIndex;
             if ((long)iCount * iElementSize > lRemaining)
             {
                 throw new InvalidDataException("Element count exceeds remaining data.");
