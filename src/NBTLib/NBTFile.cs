@@ -63,7 +63,7 @@ namespace NBTLib
             MemoryStream input = new MemoryStream();
             input.Write(aBytes, 0, aBytes.Length);
             input.Position = 0;
-            GZipStream untouchedStream = new GZipStream(input, CompressionMode.Decompress);
+            GZipStream decompressionStream = new GZipStream(input, CompressionMode.Decompress);
             List<byte> aReturnBytes = new List<byte>();
             byte[] aBuffer;
             int size = 0;
@@ -71,7 +71,7 @@ namespace NBTLib
             while (true)
             {
                 aBuffer = new byte[1025];
-                size = untouchedStream.Read(aBuffer, 0, 1024);
+                size = decompressionStream.Read(aBuffer, 0, 1024);
                 if (size > 0)
                 {
                     for (int i = 0; i <= size - 1; i++)
@@ -85,7 +85,7 @@ namespace NBTLib
                 }
             }
             input.Close();
-            untouchedStream.Close();
+            decompressionStream.Close();
             return aReturnBytes.ToArray();
         }
 
