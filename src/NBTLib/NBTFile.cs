@@ -34,14 +34,12 @@ namespace NBTLib
 
         public NBTFile(byte[] aFileBytes)
         {
-            _iByteIndex = 0;
             _sFileName = "";
             init(aFileBytes);
         }
 
         public NBTFile(string sFileName)
         {
-            _iByteIndex = 0;
             _sFileName = sFileName;
             init(_readFile());      //Read bytes from file
         }
